@@ -83,7 +83,7 @@ namespace BrowserControls
 
         public static Func<IntPtr, IntPtr, string, IntPtr, bool> LoadBeginFilter;
 
-        private Regex urlRegex = new Regex("(((http|ftp|https):\\/\\/)|(\\/)|(..\\/))(([A-Za-z0-9-~]+).)+([A-Za-z0-9-~\\/])+(\\?{0,1}(([A-Za-z0-9-~]+\\={0,1})([A-Za-z0-9-~]*)\\&{0,1})*)?(#([A-Za-z0-9-~])*)?$", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
+        private Regex urlRegex = new Regex("(((http|ftp|https):\\/\\/)|(\\/)|(..\\/))(([A-Za-z0-9-~]+).)+([A-Za-z0-9-~\\/])+(\\?{0,1}(([A-Za-z0-9-~]+\\={0,1})([A-Za-z0-9-~]*)\\&{0,1})*)?(\\#([A-Za-z0-9-~])*)?$", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
 
         private float zoomLevel;
 
@@ -787,6 +787,40 @@ namespace BrowserControls
         public JsValue EvaluateScript(string script)
         {
             return new JsValue(BlinkBrowserPInvoke.wkeRunJSW(WebViewHandle, script), BlinkBrowserPInvoke.wkeGlobalExec(WebViewHandle));
+        }
+
+        /// <summary>
+        /// Runs the script of a named page action: GetImages and GetAllFrames give JSON arrays of the
+        /// image URLs and frame names; ScrollToTop, ScrollToBottom and ScrollDown&lt;n&gt; scroll.
+        /// </summary>
+        public JsValue ExecuteActionKey(string key)
+        {
+            string script;
+            if (key == "GetImages")
+            {
+                script = "return JSON.stringify(Array.prototype.map.call(document.images, function (i) { return i.src; }));";
+            }
+            else if (key == "GetAllFrames")
+            {
+                script = "return JSON.stringify(Array.prototype.map.call(document.querySelectorAll('frame,iframe'), function (f) { return f.name; }));";
+            }
+            else if (key == "ScrollToTop")
+            {
+                script = "window.scrollTo(0, 0);";
+            }
+            else if (key == "ScrollToBottom")
+            {
+                script = "window.scrollTo(0, document.body.scrollHeight);";
+            }
+            else if (key.StartsWith("ScrollDown"))
+            {
+                script = "window.scrollBy(0, " + int.Parse(key.Substring("ScrollDown".Length)) + ");";
+            }
+            else
+            {
+                throw new ArgumentException(key);
+            }
+            return RunScript(script);
         }
 
         public float GetZoomLevel()

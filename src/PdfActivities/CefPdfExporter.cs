@@ -36,16 +36,16 @@ namespace PdfActivities
                 // the struct's marshalled layout.
                 setting.structSize = Marshal.SizeOf(setting);
 
-                IntPtr ptr = BlinkBrowserPInvoke.wkeWebFrameGetMainFrame(g.oKx0LRtftH);
-                int w = BlinkBrowserPInvoke.wkeGetContentWidth(g.oKx0LRtftH);
-                int h = BlinkBrowserPInvoke.wkeGetContentHeight(g.oKx0LRtftH);
+                IntPtr ptr = BlinkBrowserPInvoke.wkeWebFrameGetMainFrame(g.WebViewHandle);
+                int w = BlinkBrowserPInvoke.wkeGetContentWidth(g.WebViewHandle);
+                int h = BlinkBrowserPInvoke.wkeGetContentHeight(g.WebViewHandle);
                 setting.height = h;
                 setting.width = w;
                 // Page size comes from the content size, so a long page is kept on one PDF page
                 // instead of being split.
                 setting.dpi = 300;
                 wkePdfDatas datas = (wkePdfDatas)BlinkBrowserPInvoke.vU8OPq94u(
-                    BlinkBrowserPInvoke.wkeUtilPrintToPdf(g.oKx0LRtftH, ptr, BlinkBrowserPInvoke.U8jvP2cvH(setting)),
+                    BlinkBrowserPInvoke.wkeUtilPrintToPdf(g.WebViewHandle, ptr, BlinkBrowserPInvoke.U8jvP2cvH(setting)),
                     typeof(wkePdfDatas));
 
                 {
@@ -89,7 +89,7 @@ namespace PdfActivities
             {
                 if (API.GetMainForm != null)
                 {
-                    calriren.MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+                    calriren.MBCefLoad.LazyInstance.Value.Initialize();
                 }
             }
             base.Validate(context);
@@ -99,7 +99,7 @@ namespace PdfActivities
         {
             if (!calriren.MBCefLoad.LazyInstance.IsValueCreated)
             {
-                calriren.MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+                calriren.MBCefLoad.LazyInstance.Value.Initialize();
             }
 
             base.ShowConfig();

@@ -27,7 +27,7 @@ namespace calriren
 		{
 			if (this.Owner.ScreenShotType == litcore.ictype.ScreenShotType.当前浏览器主框体)
 			{
-				IntPtr handle = this.Browser.oKx0LRtftH;
+				IntPtr handle = this.Browser.WebViewHandle;
 				IntPtr frame = MiniBlinkPinvoke.BlinkBrowserPInvoke.wkeWebFrameGetMainFrame(handle);
 				// Uses the full content size so the whole page is captured, not just the visible
 				// area.
@@ -94,7 +94,7 @@ namespace calriren
 				// The expression is split into one entry per line before being turned into a
 				// script.
 				string script = litcore.iecef.XPath.CefImageByXPathJs(xpath.Replace(StringTable.StringResources.yX1iMCDQ7i(544), "").Split('\n').ToList(), true);
-				MiniBlinkPinvoke.JsValue value = this.Browser.PsckTOYg9(script);
+				MiniBlinkPinvoke.JsValue value = this.Browser.RunScript(script);
 				if (value == null)
 				{
 					throw new Exception(StringTable.StringResources.yX1iMCDQ7i(4526));

@@ -31,19 +31,19 @@ namespace calriren
             switch (CmdType)
             {
                 case CommondType.Back:
-                    wkeGoBack(browser.oKx0LRtftH);
+                    wkeGoBack(browser.WebViewHandle);
                     API.WriteLog(StringResources.yX1iMCDQ7i(986));
                     break;
                 case CommondType.Forward:
-                    wkeGoForward(browser.oKx0LRtftH);
+                    wkeGoForward(browser.WebViewHandle);
                     API.WriteLog(StringResources.yX1iMCDQ7i(1004));
                     break;
                 case CommondType.Stop:
-                    wkeStopLoading(browser.oKx0LRtftH);
+                    wkeStopLoading(browser.WebViewHandle);
                     API.WriteLog("网页已停止加载。");
                     return;
                 case CommondType.Refresh:
-                    wkeReload(browser.oKx0LRtftH);
+                    wkeReload(browser.WebViewHandle);
                     API.WriteLog(StringResources.yX1iMCDQ7i(1022));
                     break;
                 default:
@@ -63,7 +63,7 @@ namespace calriren
         {
             if (!MBCefLoad.LazyInstance.IsValueCreated && API.GetMainForm != null)
             {
-                MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+                MBCefLoad.LazyInstance.Value.Initialize();
             }
             base.Validate(context);
         }
@@ -72,7 +72,7 @@ namespace calriren
         {
             if (!MBCefLoad.LazyInstance.IsValueCreated)
             {
-                MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+                MBCefLoad.LazyInstance.Value.Initialize();
             }
             base.ShowConfig();
         }

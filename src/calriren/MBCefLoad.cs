@@ -28,8 +28,8 @@ namespace calriren
             }
             API.GetMainForm.Invoke().Invoke(new EventHandler(delegate (object a, EventArgs b)
             {
-                Browser = BrowserCallbacks.zGmnUacRE();
-                API.AddTabPage.Invoke(BrowserCallbacks.zGmnUacRE());
+                Browser = BrowserCallbacks.GetInstance();
+                API.AddTabPage.Invoke(BrowserCallbacks.GetInstance());
             }));
         }
         internal void Initialize()

@@ -28,15 +28,15 @@ namespace calriren
             context.ReplaceVar(this.Referer);
             // Keeps the new-window choice on the browser as well as passing it to the native view.
             browser.Tag = this.NewWindow;
-            wkeSetNavigationToNewWindowEnable(browser.oKx0LRtftH, this.NewWindow);
+            wkeSetNavigationToNewWindowEnable(browser.WebViewHandle, this.NewWindow);
             Stopwatch stopwatch = new Stopwatch();
-            browser.OZ305xg3vX(item);
+            browser.SetStartUrl(item);
             try
             {
                 this.isLoading = true;
                 // The handler is attached only after navigation has started and is removed in
                 // finally, so a repeated run never stacks handlers.
-                browser.Rsi0K2I9nY(new BrowserCallbacks.NavigationCompletedHandler(this.OnLoadCompleted));
+                browser.Loaded += new BrowserCallbacks.NavigationCompletedHandler(this.OnLoadCompleted);
 
                 // A fixed 1 s pause before timing starts, so the real wait limit is about
                 // TimeOutSenconds + 1 s.
@@ -68,7 +68,7 @@ namespace calriren
                 this.isLoading = false;
                 // The handler removed is a new delegate instance; removal works because delegates
                 // compare equal on target and method.
-                browser.kOV0jk1JXn(new BrowserCallbacks.NavigationCompletedHandler(this.OnLoadCompleted));
+                browser.Loaded -= new BrowserCallbacks.NavigationCompletedHandler(this.OnLoadCompleted);
             }
         }
 
@@ -90,7 +90,7 @@ namespace calriren
         {
             if (!MBCefLoad.LazyInstance.IsValueCreated && API.GetMainForm != null)
             {
-                MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+                MBCefLoad.LazyInstance.Value.Initialize();
             }
             base.Validate(context);
         }
@@ -99,7 +99,7 @@ namespace calriren
         {
             if (!MBCefLoad.LazyInstance.IsValueCreated)
             {
-                MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+                MBCefLoad.LazyInstance.Value.Initialize();
             }               
             // Turns on the Referer field in the configuration dialog before it is shown.
             Navigate.SupportReferer = true;

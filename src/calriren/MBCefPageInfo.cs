@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using litcore.iecef;
 using litsdk;
-using litwsdk;
 
 namespace calriren
 {
@@ -32,7 +31,7 @@ namespace calriren
 
 			if (!string.IsNullOrEmpty(HtmlVarName))
 			{
-				var Html = MBCefControl.GetHtml();
+				var Html = MBCefControl.GetPageHtml();
 				context.SetVarStr(this.HtmlVarName, Html);
 				// An empty page is still stored in the variable but adds no log line.
 				if (Html.Length > 0)
@@ -43,7 +42,7 @@ namespace calriren
 
 			if (!string.IsNullOrEmpty(UrlVarName))
 			{
-				var url = MBCefControl.GetBrowserUrl();
+				var url = MBCefControl.GetStartUrl();
 				context.SetVarStr(this.UrlVarName, url);
 				// Only the address length is logged, not the address itself.
 				logList.Add(string.Format("当前浏览器地址:{0}", url.Length));
@@ -51,7 +50,7 @@ namespace calriren
 
 			if (!string.IsNullOrEmpty(TitleVarName))
 			{
-				var Title = MBCefControl.Title;
+				var Title = MBCefControl.PageTitle;
 				context.SetVarStr(this.TitleVarName, Title);
 				logList.Add($"当前浏览器标题:{Title}");
 			}
@@ -94,7 +93,7 @@ namespace calriren
 			// Creates the browser while validating only when a main form exists to host it.
 			if (!MBCefLoad.LazyInstance.IsValueCreated && API.GetMainForm != null)
 			{
-				MBCefLoad.LazyInstance.Value.InitMBCef();
+				MBCefLoad.LazyInstance.Value.Initialize();
 			}
 			base.Validate(context);
 		}
@@ -103,7 +102,7 @@ namespace calriren
 		{
 			if (!MBCefLoad.LazyInstance.IsValueCreated)
 			{
-				MBCefLoad.LazyInstance.Value.InitMBCef();
+				MBCefLoad.LazyInstance.Value.Initialize();
 			}
 			base.ShowConfig();
 		}

@@ -44,7 +44,7 @@ namespace calriren
                 {
                     wkeProxy.type = MiniBlinkPinvoke.wkeProxyType.WKE_PROXY_SOCKS4;
                 }
-                MiniBlinkPinvoke.BlinkBrowserPInvoke.G5e0a1VQP(browser.oKx0LRtftH, MiniBlinkPinvoke.BlinkBrowserPInvoke.U8jvP2cvH(wkeProxy));
+                MiniBlinkPinvoke.BlinkBrowserPInvoke.G5e0a1VQP(browser.WebViewHandle, MiniBlinkPinvoke.BlinkBrowserPInvoke.U8jvP2cvH(wkeProxy));
                 API.WriteLog(StringResources.yX1iMCDQ7i(1138) + uri.Scheme + "://" + uri.Host + ":" + uri.Port);
                 return;
             }
@@ -52,7 +52,7 @@ namespace calriren
             MiniBlinkPinvoke.wkeProxy wkeProxy2 = default(MiniBlinkPinvoke.wkeProxy);
             wkeProxy2.hostname = "";
             wkeProxy2.type = MiniBlinkPinvoke.wkeProxyType.WKE_PROXY_NONE;
-            MiniBlinkPinvoke.BlinkBrowserPInvoke.G5e0a1VQP(browser.oKx0LRtftH, MiniBlinkPinvoke.BlinkBrowserPInvoke.U8jvP2cvH(wkeProxy2));
+            MiniBlinkPinvoke.BlinkBrowserPInvoke.G5e0a1VQP(browser.WebViewHandle, MiniBlinkPinvoke.BlinkBrowserPInvoke.U8jvP2cvH(wkeProxy2));
             API.WriteLog(StringResources.yX1iMCDQ7i(1090));
         }
 
@@ -68,7 +68,7 @@ namespace calriren
         {
             if (!MBCefLoad.LazyInstance.IsValueCreated && API.GetMainForm != null)
             {
-                MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+                MBCefLoad.LazyInstance.Value.Initialize();
             }
             base.Validate(context);
         }
@@ -77,7 +77,7 @@ namespace calriren
         {
             if (!MBCefLoad.LazyInstance.IsValueCreated)
             {
-                MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+                MBCefLoad.LazyInstance.Value.Initialize();
             }            
             base.ShowConfig();
         }

@@ -1,7 +1,6 @@
 using System;
 using litcore.iecef;
 using litsdk;
-using litwsdk;
 
 namespace calriren
 {
@@ -31,11 +30,11 @@ namespace calriren
 			// Both branches run the script the same way, so FrameName currently changes nothing.
 			if (string.IsNullOrEmpty(FrameValue))
 			{
-				Value = MBCefControl.ExecuteJavaScript(JsValue).ToString();
+				Value = MBCefControl.EvaluateScript(JsValue).ToString();
 			}
 			else
 			{
-				Value = MBCefControl.ExecuteJavaScript(JsValue).ToString();
+				Value = MBCefControl.EvaluateScript(JsValue).ToString();
 			}
 			if (!string.IsNullOrEmpty(SaveVarName))
 			{
@@ -53,7 +52,7 @@ namespace calriren
 		{
 			if (!MBCefLoad.LazyInstance.IsValueCreated && API.GetMainForm != null)
 			{
-				MBCefLoad.LazyInstance.Value.InitMBCef();
+				MBCefLoad.LazyInstance.Value.Initialize();
 			}
 			base.Validate(context);
 		}
@@ -62,7 +61,7 @@ namespace calriren
 		{
 			if (!MBCefLoad.LazyInstance.IsValueCreated)
 			{
-				MBCefLoad.LazyInstance.Value.InitMBCef();
+				MBCefLoad.LazyInstance.Value.Initialize();
 			}
 			base.ShowConfig();
 		}

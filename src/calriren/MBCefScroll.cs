@@ -68,7 +68,7 @@ namespace calriren
 		{
 			if (!MBCefLoad.LazyInstance.IsValueCreated && API.GetMainForm != null)
 			{
-				MBCefLoad.LazyInstance.Value.InitMBCef();
+				MBCefLoad.LazyInstance.Value.Initialize();
 			}
 			base.Validate(context);
 		}
@@ -77,7 +77,7 @@ namespace calriren
 		{
 			if (!MBCefLoad.LazyInstance.IsValueCreated)
 			{
-				MBCefLoad.LazyInstance.Value.InitMBCef();
+				MBCefLoad.LazyInstance.Value.Initialize();
 			}
 			base.ShowConfig();
 		}

@@ -1,5 +1,3 @@
-using litcore.Base;
-using litcore.UI;
 using litsdk;
 using MiniBlinkPinvoke;
 using System;
@@ -49,7 +47,7 @@ namespace calriren
         {
             if (!MBCefLoad.LazyInstance.IsValueCreated)
             {
-                MBCefLoad.LazyInstance.Value.CreateForm();
+                MBCefLoad.LazyInstance.Value.Initialize();
             }
             API.ShowConfigForm.Invoke(this, new MBCefUserAgentUI());
         }
@@ -61,7 +59,7 @@ namespace calriren
                 // The browser form is created only when a main form exists to host it.
                 if (API.GetMainForm != null)
                 {
-                    MBCefLoad.LazyInstance.Value.CreateForm();
+                    MBCefLoad.LazyInstance.Value.Initialize();
                 }
             }
 
@@ -92,7 +90,7 @@ namespace calriren
             if (!string.IsNullOrEmpty(UserAgent))
             {
                 string txt = context.ReplaceVar(UserAgent);
-                BlinkBrowserPInvoke.wkeSetUserAgent(view.InstanceId, txt);
+                BlinkBrowserPInvoke.wkeSetUserAgent(view.WebViewHandle, txt);
                 API.WriteLog.Invoke("UA:" + txt);
             }
 
@@ -109,8 +107,8 @@ namespace calriren
 
             // Removing before adding keeps exactly one subscription, so running this step
             // repeatedly does not add the header once per run.
-            BrowserCallbacks.OnWillSendRequest -= IEView_OnWillSendRequest;
-            BrowserCallbacks.OnWillSendRequest += IEView_OnWillSendRequest;
+            BrowserCallbacks.LoadBeginFilter -= IEView_OnWillSendRequest;
+            BrowserCallbacks.LoadBeginFilter += IEView_OnWillSendRequest;
 
             API.WriteLog.Invoke(("默认语言:" + cached_Accept_Language));
         }

@@ -1,6 +1,5 @@
 using litcore.activity;
 using litcore.iecef;
-using litcore.util;
 using litsdk;
 using MiniBlinkPinvoke;
 using System;
@@ -53,7 +52,7 @@ namespace calriren
                     // The "<NotFindFrame>" result is treated as the match for WaitAppear; any
                     // other result means keep waiting to appear, or stop at once when waiting to
                     // disappear.
-                    string v = g.PsckTOYg9(xpath).ToString();
+                    string v = g.RunScript(xpath).ToString();
                     if (v != null && v.ToString() == "<NotFindFrame>")
                     {
                         if (WaitAppear)
@@ -114,6 +113,8 @@ namespace calriren
             finally { sw.Stop(); }
         }
 
+        private DateTime lastLogTime;
+
         /// <summary>
         /// 输出信息间隔
         /// </summary>
@@ -137,7 +138,7 @@ namespace calriren
             {
                 if (API.GetMainForm != null)
                 {
-                    MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+                    MBCefLoad.LazyInstance.Value.Initialize();
                 }
             }
             base.Validate(context);
@@ -147,7 +148,7 @@ namespace calriren
         {
             if (!MBCefLoad.LazyInstance.IsValueCreated)
             {
-                MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+                MBCefLoad.LazyInstance.Value.Initialize();
             }
             base.ShowConfig();
         }

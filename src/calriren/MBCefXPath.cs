@@ -47,7 +47,7 @@ namespace calriren
             {
                 case XPathType.ByPath:
                     {
-                        string result = browser.PsckTOYg9(CefGetAttByXPathJs(xpath, Attribute, true)).ToString();
+                        string result = browser.RunScript(CefGetAttByXPathJs(xpath, Attribute, true)).ToString();
                         // The script result is expected to be a JSON array of strings; an empty
                         // array leaves the variable empty rather than failing.
                         if (result == null)
@@ -95,7 +95,7 @@ namespace calriren
                     }
                 case XPathType.TextReturn:
                     {
-                        JsValue jsValue = browser.PsckTOYg9(CefSetAttByXPathJs(xpath, Attribute, context.GetStr(RWVarName), true));
+                        JsValue jsValue = browser.RunScript(CefSetAttByXPathJs(xpath, Attribute, context.GetStr(RWVarName), true));
                         // A setter that succeeds returns "undefined"; any other result, or no
                         // result, counts as failure.
                         if (jsValue == null || jsValue.ToString() != "undefined")
@@ -107,7 +107,7 @@ namespace calriren
                     }
                 case XPathType.Click:
                     {
-                        string clickResult = browser.PsckTOYg9(CefClickByXPathJs(xpath, Attribute, true)).ToString();
+                        string clickResult = browser.RunScript(CefClickByXPathJs(xpath, Attribute, true)).ToString();
                         // Both branches only log, so a click that fails never stops the workflow.
                         if (clickResult == "undefined")
                         {
@@ -153,7 +153,7 @@ namespace calriren
         {
             if (!MBCefLoad.LazyInstance.IsValueCreated && API.GetMainForm != null)
             {
-                MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+                MBCefLoad.LazyInstance.Value.Initialize();
             }
             base.Validate(context);
         }
@@ -168,7 +168,7 @@ namespace calriren
                 base.ShowConfig();
                 return;
             }
-            MBCefLoad.LazyInstance.Value.c4LONA82Q0();
+            MBCefLoad.LazyInstance.Value.Initialize();
             base.ShowConfig();
         }
     }

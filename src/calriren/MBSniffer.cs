@@ -1,7 +1,6 @@
 using MiniBlinkPinvoke;
 using litcore.activity;
 using litcore.iecef;
-using litcore.util;
 using litsdk;
 using System;
 using System.Collections.Generic;
@@ -55,14 +54,15 @@ namespace calriren
             // line becomes one URL pattern.
             filter = urls == "" ? new List<string>() : urls.Replace("<iframe>", "").Split('\n').ToList();
 
-            // These registrations run on every Execute, while the context and filter fields are
-            // replaced each time, so earlier hooks see the latest values.
-            BrowserCallbacks.Fau0oZXD1U(new BrowserCallbacks.a1SabwPawnbJpLSopv(WriteData));
-            BrowserCallbacks.hPB06meYaU(new BrowserCallbacks.a1SabwPawnbJpLSopv(WriteData));
+            // Unsubscribing first keeps one PageData subscription when this activity runs several
+            // times, while the context and filter fields are replaced each time, so the hook sees the
+            // latest values.
+            BrowserCallbacks.PageData -= WriteData;
+            BrowserCallbacks.PageData += WriteData;
             // Unsubscribing first keeps the handler attached only once when this activity runs
             // several times.
-            BrowserCallbacks.r17ObSRpTI -= OnUrlBeginEvent;
-            BrowserCallbacks.r17ObSRpTI += OnUrlBeginEvent;
+            BrowserCallbacks.LoadBeginFilter -= OnUrlBeginEvent;
+            BrowserCallbacks.LoadBeginFilter += OnUrlBeginEvent;
             API.WriteLog("开始抓取数据（监听url加载）");
         }
 
