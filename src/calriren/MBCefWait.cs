@@ -49,11 +49,11 @@ namespace calriren
                     string framename = context.ReplaceVar(FrameName);
                     string xpath = XPath.CefElementExistJs(xpathlist, true);
 
-                    // The "<NotFindFrame>" result is treated as the match for WaitAppear; any
-                    // other result means keep waiting to appear, or stop at once when waiting to
+                    // The "true" result, an element matches, ends a wait to appear; any other
+                    // result means keep waiting to appear, or stop at once when waiting to
                     // disappear.
                     string v = g.RunScript(xpath).ToString();
-                    if (v != null && v.ToString() == "<NotFindFrame>")
+                    if (v != null && v.ToString() == "true")
                     {
                         if (WaitAppear)
                         {
