@@ -96,7 +96,7 @@ namespace litsdk
         public ILitUI()
         {
             scActivityUI = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
-            tbActivityName = new TextBox { Left = 111, Top = 8, Width = 400 };
+            tbActivityName = new TextBox { Name = "tbActivityName", Left = 111, Top = 8, Width = 400 };
             scActivityUI.Panel2.Controls.Add(new Label { Text = "Name", Left = 40, Top = 11, AutoSize = true });
             scActivityUI.Panel2.Controls.Add(tbActivityName);
             Controls.Add(scActivityUI);

@@ -114,15 +114,14 @@ namespace calriren
         }
 
         /// <summary>
-        /// Runs for every outgoing request of the browser. Returns true only when the header was
-        /// added.
+        /// Runs for every outgoing request of the browser and adds the header. Always returns false,
+        /// which lets the request go on.
         /// </summary>
         private bool IEView_OnWillSendRequest(IntPtr webView, IntPtr paramPtr, string url, IntPtr reqInfo)
         {
             if (!string.IsNullOrEmpty(cached_Accept_Language))
             {
                 BlinkBrowserPInvoke.kcs5cCuqJ(reqInfo, Marshal.StringToCoTaskMemUni("Accept-Language"), Marshal.StringToCoTaskMemUni(cached_Accept_Language), false);
-                return true;
             }
             return false;
         }
