@@ -133,9 +133,9 @@ namespace calriren
 					Marshal.WriteByte(p, 0, Convert.ToByte(num3));
 					Marshal.WriteByte(p, 1, Convert.ToByte(num3));
 					Marshal.WriteByte(p, 2, Convert.ToByte(num3));
-					p = new IntPtr(p.ToInt32() + 3);
+					p = new IntPtr(p.ToInt64() + 3);
 				}
-				p = new IntPtr(p.ToInt32() + num);
+				p = new IntPtr(p.ToInt64() + num);
 			}
 			bitmap.UnlockBits(bitmapData);
 			return bitmap;

@@ -76,7 +76,7 @@ function run(view, script) {
 // pdfkit runs in a worker of its own: loaded beside jsdom it stops the pages' timers.
 const pdfWorker = `
 const { parentPort, workerData: req } = require('worker_threads');
-const doc = new (require('pdfkit'))({ size: [req.width, req.height], margin: 20 });
+const doc = new (require(req.pdfkit))({ size: [req.width, req.height], margin: 20 });
 const chunks = [];
 doc.on('data', (c) => chunks.push(c));
 doc.on('end', () => parentPort.postMessage(Buffer.concat(chunks).toString('base64')));
@@ -84,6 +84,7 @@ doc.fontSize(16).text(req.title || '').moveDown().fontSize(11).text(req.text || 
 doc.end();`;
 
 function pdf(req, reply) {
+  req.pdfkit = require.resolve('pdfkit');
   new Worker(pdfWorker, { eval: true, workerData: req }).once('message', reply);
 }
 
