@@ -27,6 +27,12 @@ namespace calriren.Tests
                 Assert.Equal("direct", Shared.Js("return document.title"));
                 Assert.Single(proxy.Requests);
                 Assert.Throws<UriFormatException>(() => Shared.Run(flow, new MBCefProxy { ProxySetting = "127.0.0.1" }));
+
+                // There is no SOCKS client here: a SOCKS proxy fails the load, and the page stays.
+                Shared.Run(flow, new MBCefProxy { ProxySetting = "socks4://127.0.0.1:{port}" }, new MBCefNavigate { Url = server.Url("/socks"), TimeOutSenconds = 1 }, new MBCefProxy());
+                Assert.Equal("direct", Shared.Js("return document.title"));
+                Assert.Single(proxy.Requests);
+                Assert.Single(server.Requests);
             }
         }
 
