@@ -265,7 +265,7 @@ namespace MiniBlinkPinvoke
                     lock (view) if (view.Generation == generation) view.Loading = false;
                     return;
                 }
-                string type = "text/html";
+                string type = "text/html; charset=utf-8";
                 byte[] body = html ?? Fetch(view, url, out type);
                 if (!Current(view, generation)) return;
                 JToken page = Call("load", new JObject
