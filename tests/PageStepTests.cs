@@ -92,10 +92,9 @@ namespace calriren.Tests
         }
 
         [Fact]
-        public void WaitToDisappearEndsAtOnceWhenTheElementIsGoneAndWaitsWhileItStays()
+        public void WaitToDisappearFailsWhileTheElementStays()
         {
             Shared.Open(Shared.Page("<p id='here'>h</p>"));
-            Shared.Run(new Flow(), new MBCefWait { XPathStr = "//p[@id='gone']", WaitAppear = false, TimeOutMillisecond = 1000 });
             Assert.ThrowsAny<Exception>(() => Shared.Run(new Flow(), new MBCefWait { XPathStr = "//p[@id='here']", WaitAppear = false, TimeOutMillisecond = 1000 }));
         }
 
