@@ -25,7 +25,7 @@ namespace MiniBlinkPinvoke
     {
         private class View
         {
-            public IntPtr Id, Window, CookieText;
+            public IntPtr Id, Window, CookieText, UrlText;
             public int Width, Height, Generation;
             public string Url = "about:blank", UserAgent = "";
             public List<string> History = new List<string>();
@@ -422,14 +422,23 @@ namespace MiniBlinkPinvoke
         public static IntPtr wkeGetCookie(IntPtr webView)
         {
             View view = V(webView);
-            lock (view)
-            {
-                Marshal.FreeHGlobal(view.CookieText);
-                byte[] text = Encoding.UTF8.GetBytes(view.Cookies.GetCookieHeader(new Uri(view.Url)) + "\0");
-                view.CookieText = Marshal.AllocHGlobal(text.Length);
-                Marshal.Copy(text, 0, view.CookieText, text.Length);
-                return view.CookieText;
-            }
+            lock (view) return Keep(ref view.CookieText, view.Cookies.GetCookieHeader(new Uri(view.Url)));
+        }
+
+        public static IntPtr wkeGetURL(IntPtr webView)
+        {
+            View view = V(webView);
+            lock (view) return Keep(ref view.UrlText, view.Url);
+        }
+
+        /// <summary>The engine owns the text it gives out: a UTF-8 copy stays in the view's slot until the next call replaces it.</summary>
+        private static IntPtr Keep(ref IntPtr slot, string text)
+        {
+            Marshal.FreeHGlobal(slot);
+            byte[] bytes = Encoding.UTF8.GetBytes(text + "\0");
+            slot = Marshal.AllocHGlobal(bytes.Length);
+            Marshal.Copy(bytes, 0, slot, bytes.Length);
+            return slot;
         }
 
         public static void G5e0a1VQP(IntPtr webView, IntPtr proxy)

@@ -112,7 +112,8 @@ namespace calriren.Tests
         [Fact]
         public void PageInfoFillsUrlTitleImagesAndFrames()
         {
-            string url = Shared.Page("<title>Info</title><img src='a.png'><img src='a.png'><img src='b.png'><img><iframe name='f1'></iframe><iframe name='f2'></iframe>");
+            string url = Shared.Page("<title>Info</title><img src='a.png'><img src='a.png'><img src='b.png'><img><iframe name='f1'></iframe><iframe name='f2'></iframe><a id='next' href='b.html'>b</a>");
+            string b = Shared.Beside(url, "b.html", "<title>B</title><p id='b'>b</p>");
             Flow flow = Shared.Open(url);
             flow.Strs["url"] = flow.Strs["title"] = flow.Strs["html"] = "";
             flow.Lists["images"] = new List<string>();
@@ -122,6 +123,9 @@ namespace calriren.Tests
             Assert.Equal("Info", flow.Strs["title"]);
             Assert.Equal(new[] { new Uri(new Uri(url), "a.png").AbsoluteUri, new Uri(new Uri(url), "b.png").AbsoluteUri }, flow.Lists["images"]);
             Assert.Equal(new[] { "f1", "f2" }, flow.Lists["frames"]);
+            Shared.Run(flow, new MBCefXPath { XPathStr = "//a[@id='next']", XPathType = XPathType.Click }, Shared.WaitFor("//p[@id='b']"),
+                new MBCefPageInfo { UrlVarName = "url" });
+            Assert.Equal(b, flow.Strs["url"]);
         }
 
         [Fact]

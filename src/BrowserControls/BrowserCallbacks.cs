@@ -977,6 +977,15 @@ namespace BrowserControls
             }
         }
 
+        public string GetBrowserUrl()
+        {
+            if (WebViewHandle != IntPtr.Zero)
+            {
+                return BlinkBrowserPInvoke.Utf8IntptrToString(BlinkBrowserPInvoke.wkeGetURL(WebViewHandle));
+            }
+            return string.Empty;
+        }
+
         public string GetCookies()
         {
             if (WebViewHandle != IntPtr.Zero)

@@ -42,7 +42,7 @@ namespace calriren
 
 			if (!string.IsNullOrEmpty(UrlVarName))
 			{
-				var url = MBCefControl.GetStartUrl();
+				var url = MBCefControl.GetBrowserUrl();
 				context.SetVarStr(this.UrlVarName, url);
 				// Only the address length is logged, not the address itself.
 				logList.Add(string.Format("当前浏览器地址:{0}", url.Length));
