@@ -345,10 +345,9 @@ namespace MiniBlinkPinvoke
                 }
                 if (job.Hooked)
                 {
-                    IntPtr buf = Marshal.AllocHGlobal(Math.Max(1, body.Length));
+                    IntPtr buf = Native(body);
                     try
                     {
-                        Marshal.Copy(body, 0, buf, body.Length);
                         Raise(view, "loadUrlEnd", (cb, p) => { ((wkeLoadUrlEndCallback)cb)(view.Id, p, url, id, buf, body.Length); return true; }, true);
                     }
                     finally
@@ -435,10 +434,16 @@ namespace MiniBlinkPinvoke
         private static IntPtr Keep(ref IntPtr slot, string text)
         {
             Marshal.FreeHGlobal(slot);
-            byte[] bytes = Encoding.UTF8.GetBytes(text + "\0");
-            slot = Marshal.AllocHGlobal(bytes.Length);
-            Marshal.Copy(bytes, 0, slot, bytes.Length);
+            slot = Native(Encoding.UTF8.GetBytes(text + "\0"));
             return slot;
+        }
+
+        /// <summary>Copies bytes into a new native block (of at least one byte), which the caller frees.</summary>
+        private static IntPtr Native(byte[] bytes)
+        {
+            IntPtr block = Marshal.AllocHGlobal(Math.Max(1, bytes.Length));
+            Marshal.Copy(bytes, 0, block, bytes.Length);
+            return block;
         }
 
         public static void G5e0a1VQP(IntPtr webView, IntPtr proxy)
@@ -505,9 +510,7 @@ namespace MiniBlinkPinvoke
 
         private static IntPtr MemBuf(byte[] bytes)
         {
-            wkeMemBuf buf = new wkeMemBuf { data = Marshal.AllocHGlobal(bytes.Length), length = bytes.Length };
-            Marshal.Copy(bytes, 0, buf.data, bytes.Length);
-            return U8jvP2cvH(buf);
+            return U8jvP2cvH(new wkeMemBuf { data = Native(bytes), length = bytes.Length });
         }
 
         public static IntPtr wkePrintToBitmap(IntPtr webView, IntPtr frame, wkeScreenshotSettings settings)
