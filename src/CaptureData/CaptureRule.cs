@@ -33,16 +33,19 @@ namespace CaptureData
         static List<CaptureRule> rules = new List<CaptureRule>();
         public static bool ShouldBlock(string a)
         {
-            foreach (CaptureRule rule in rules)
+            lock (lockObject)
             {
-                // Only Block rules are consulted here. Capture skips them in turn.
-                if (rule.Mode != calriren.SnifferType.Block)
+                foreach (CaptureRule rule in rules)
                 {
-                    continue;
-                }
-                if (rule.IsMatch(a))
-                {
-                    return true;
+                    // Only Block rules are consulted here. Capture skips them in turn.
+                    if (rule.Mode != calriren.SnifferType.Block)
+                    {
+                        continue;
+                    }
+                    if (rule.IsMatch(a))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
@@ -50,56 +53,59 @@ namespace CaptureData
 
         public static void Capture(string a, byte[] b)
         {
-            foreach (CaptureRule rule in rules)
+            lock (lockObject)
             {
-                if (rule.Mode == calriren.SnifferType.Block)
+                foreach (CaptureRule rule in rules)
                 {
-                    continue;
-                }
-                if (rule.IsMatch(a))
-                {
-                    // Holds the same lock as TableActivity, so column creation and row insertion
-                    // are not interleaved with other users of the tables.
-                    lock (TableActivity.LockTable)
+                    if (rule.Mode == calriren.SnifferType.Block)
                     {
-                        string[] columns = new string[] { "网址", "数据", "大小" };
-                        for (int i = 0; i < columns.Length; i++)
-                        {
-                            string column = columns[i];
-                            // Columns are added only when absent, so a table supplied empty or
-                            // already set up works either way.
-                            if (!rule.Table.Columns.Contains(column))
-                            {
-                                rule.Table.Columns.Add(column);
-                            }
-                        }
-
-                        DataRow row = rule.Table.NewRow();
-                        row["网址"] = a;
-
-                        if (rule.SaveRawBytes)
-                        {
-                            // The random name has no directory, so the file lands in the process's
-                            // current directory.
-                            string fileName = Path.GetRandomFileName();
-                            File.WriteAllBytes(fileName, b);
-                            row["数据"] = fileName;
-                            row["大小"] = b.Length;
-                        }
-                        else
-                        {
-                            string text = Encoding.GetEncoding(rule.EncodingName).GetString(b);
-                            row["数据"] = text;
-                            // Here the size counts characters, but for saved files it counts
-                            // bytes. For example, one Chinese character stored as 3 UTF-8 bytes
-                            // gives 1 here and 3 in the file branch.
-                            row["大小"] = text.Length;
-                        }
-                        rule.Table.Rows.Add(row);
+                        continue;
                     }
-                    // Only the first matching capture rule records the response; later matching
-                    // rules never see it.
-                    break;
+                    if (rule.IsMatch(a))
+                    {
+                        // Holds the same lock as TableActivity, so column creation and row insertion
+                        // are not interleaved with other users of the tables.
+                        lock (TableActivity.LockTable)
+                        {
+                            string[] columns = new string[] { "网址", "数据", "大小" };
+                            for (int i = 0; i < columns.Length; i++)
+                            {
+                                string column = columns[i];
+                                // Columns are added only when absent, so a table supplied empty or
+                                // already set up works either way.
+                                if (!rule.Table.Columns.Contains(column))
+                                {
+                                    rule.Table.Columns.Add(column);
+                                }
+                            }
+
+                            DataRow row = rule.Table.NewRow();
+                            row["网址"] = a;
+
+                            if (rule.SaveRawBytes)
+                            {
+                                // The random name has no directory, so the file lands in the process's
+                                // current directory.
+                                string fileName = Path.GetRandomFileName();
+                                File.WriteAllBytes(fileName, b);
+                                row["数据"] = fileName;
+                                row["大小"] = b.Length;
+                            }
+                            else
+                            {
+                                string text = Encoding.GetEncoding(rule.EncodingName).GetString(b);
+                                row["数据"] = text;
+                                // Here the size counts characters, but for saved files it counts
+                                // bytes. For example, one Chinese character stored as 3 UTF-8 bytes
+                                // gives 1 here and 3 in the file branch.
+                                row["大小"] = text.Length;
+                            }
+                            rule.Table.Rows.Add(row);
+                        }
+                        // Only the first matching capture rule records the response; later matching
+                        // rules never see it.
+                        break;
+                    }
                 }
             }
         }
