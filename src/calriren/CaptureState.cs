@@ -71,7 +71,7 @@ namespace calriren
 							}
 							else
 							{
-								Clipboard.SetImage(Image.FromHbitmap(this.Bitmap.GetHbitmap()));
+								Clipboard.SetImage(this.Bitmap);
 								API.WriteLog.Invoke(StringTable.StringResources.yX1iMCDQ7i(4400));
 							}
 						}
@@ -112,7 +112,7 @@ namespace calriren
 				}
 				else
 				{
-					Clipboard.SetImage(Image.FromHbitmap(this.Bitmap.GetHbitmap()));
+					Clipboard.SetImage(this.Bitmap);
 					API.WriteLog.Invoke(StringTable.StringResources.yX1iMCDQ7i(4400));
 				}
 			}

@@ -121,7 +121,11 @@ namespace calriren
         {
             if (!string.IsNullOrEmpty(cached_Accept_Language))
             {
-                BlinkBrowserPInvoke.kcs5cCuqJ(reqInfo, Marshal.StringToCoTaskMemUni("Accept-Language"), Marshal.StringToCoTaskMemUni(cached_Accept_Language), false);
+                IntPtr name = Marshal.StringToCoTaskMemUni("Accept-Language");
+                IntPtr value = Marshal.StringToCoTaskMemUni(cached_Accept_Language);
+                BlinkBrowserPInvoke.kcs5cCuqJ(reqInfo, name, value, false);
+                Marshal.FreeCoTaskMem(name);
+                Marshal.FreeCoTaskMem(value);
             }
             return false;
         }
