@@ -69,13 +69,27 @@ namespace MiniBlinkPinvoke
 
         public static void wkeInitialize() { }
 
-        public static void wkeFinalize() { }
-
         public static IntPtr wkeCreateWebView()
         {
             View view = new View { Id = NextId() };
             lock (views) views[view.Id] = view;
             return view.Id;
+        }
+
+        /// <summary>Ends a view: its loads are dropped, its callbacks never run again and its page is closed.</summary>
+        public static void wkeDestroyWebView(IntPtr webView)
+        {
+            View view = V(webView);
+            lock (views) views.Remove(webView);
+            lock (view)
+            {
+                view.Generation++;
+                view.Callbacks.Clear();
+                Marshal.FreeHGlobal(view.CookieText);
+                Marshal.FreeHGlobal(view.UrlText);
+            }
+            // At shutdown the page engine has already ended, and every page with it.
+            if (!Environment.HasShutdownStarted) Call("close", new JObject { ["view"] = (long)webView });
         }
 
         public static void wkeSetHandle(IntPtr webView, IntPtr wnd) { V(webView).Window = wnd; }
@@ -612,7 +626,8 @@ namespace MiniBlinkPinvoke
         /// <summary>What a page asks of its view: an alert, or a navigation from a link or window.open.</summary>
         private static void OnPageEvent(JObject message)
         {
-            View view = V(new IntPtr((long)message["view"]));
+            View view;
+            lock (views) if (!views.TryGetValue(new IntPtr((long)message["view"]), out view)) return;
             string text = (string)message["url"] ?? (string)message["message"];
             if ((string)message["event"] == "alert")
             {

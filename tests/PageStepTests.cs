@@ -61,20 +61,31 @@ namespace calriren.Tests
         }
 
         [Fact]
-        public void XPathClickOpensANewTabWhereNewWindowIsOn()
+        public void XPathClickOpensANewTabWhereNewWindowIsOnAndClosingItEndsItsPage()
         {
-            string a = Shared.Page(Links);
-            string b = Shared.Beside(a, "b.html", "<title>B</title><p id='b'>b</p>");
-            TabControl tabs = Shared.Host.Tabs;
-            int before = (int)tabs.Invoke(new Func<int>(() => tabs.TabPages.Count));
-            Flow flow = new Flow();
-            Shared.Run(flow, new MBCefNavigate { Url = a, NewWindow = true, TimeOutSenconds = 10 },
-                new MBCefXPath { XPathStr = "//a[@data-v='x']", XPathType = XPathType.Click, Sleep = 2000 });
-            BrowserCallbacks opened = (BrowserCallbacks)tabs.Invoke(new Func<BrowserCallbacks>(() => tabs.TabPages[tabs.TabPages.Count - 1].Controls.OfType<BrowserCallbacks>().First()));
-            Assert.Equal(before + 1, (int)tabs.Invoke(new Func<int>(() => tabs.TabPages.Count)));
-            Assert.Equal(b, opened.GetStartUrl());
-            Assert.Equal("B", opened.PageTitle);
-            Assert.Equal("A", Shared.Js("return document.title"));
+            using (TestServer server = new TestServer(head => ""))
+            {
+                string a = Shared.Page(Links);
+                string b = Shared.Beside(a, "b.html", "<title>B</title><p id='b'>b</p><script>setInterval(function () { var r = new XMLHttpRequest(); r.open('GET', '" + server.Url("/tick") + "'); r.send(); }, 100);</script>");
+                TabControl tabs = Shared.Host.Tabs;
+                int before = (int)tabs.Invoke(new Func<int>(() => tabs.TabPages.Count));
+                Flow flow = new Flow();
+                Shared.Run(flow, new MBCefNavigate { Url = a, NewWindow = true, TimeOutSenconds = 10 },
+                    new MBCefXPath { XPathStr = "//a[@data-v='x']", XPathType = XPathType.Click, Sleep = 2000 });
+                BrowserCallbacks opened = (BrowserCallbacks)tabs.Invoke(new Func<BrowserCallbacks>(() => tabs.TabPages[tabs.TabPages.Count - 1].Controls.OfType<BrowserCallbacks>().First()));
+                Assert.Equal(before + 1, (int)tabs.Invoke(new Func<int>(() => tabs.TabPages.Count)));
+                Assert.Equal(b, opened.GetStartUrl());
+                Assert.Equal("B", opened.PageTitle);
+                Assert.Equal("A", Shared.Js("return document.title"));
+                // Closing the tab disposes its browser, whose page then sends nothing more.
+                tabs.Invoke(new Action(() => { TabPage page = tabs.TabPages[tabs.TabPages.Count - 1]; tabs.TabPages.Remove(page); page.Dispose(); }));
+                Thread.Sleep(300);
+                int sent = server.Requests.Count;
+                Thread.Sleep(600);
+                Assert.NotEqual(0, sent);
+                Assert.Equal(sent, server.Requests.Count);
+                Assert.Equal("A", Shared.Js("return document.title"));
+            }
         }
 
         [Fact]

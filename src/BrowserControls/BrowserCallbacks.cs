@@ -29,6 +29,8 @@ namespace BrowserControls
 
         private TabPage parentTabPage;
 
+        private Form parentForm;
+
         public string PageTitle = "";
 
         public bool LoadFinished;
@@ -85,7 +87,7 @@ namespace BrowserControls
 
         private Regex urlRegex = new Regex("(((http|ftp|https):\\/\\/)|(\\/)|(..\\/))(([A-Za-z0-9-~]+).)+([A-Za-z0-9-~\\/])+(\\?{0,1}(([A-Za-z0-9-~]+\\={0,1})([A-Za-z0-9-~]*)\\&{0,1})*)?(\\#([A-Za-z0-9-~])*)?$", RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
 
-        private float zoomLevel;
+        private float zoomLevel = 1;
 
         private IContainer components = null;
 
@@ -155,6 +157,7 @@ namespace BrowserControls
             InitializeBrowser();
             TitleChanged += OnPageTitleChanged;
             Form form = FindForm();
+            parentForm = form;
             form.Activated += OnFormActivated;
             form.Deactivate += OnFormDeactivate;
             TabPage tabPage = Parent as TabPage;
@@ -360,7 +363,7 @@ namespace BrowserControls
         {
             if (WebViewHandle != IntPtr.Zero)
             {
-                BlinkBrowserPInvoke.wkeFinalize();
+                BlinkBrowserPInvoke.wkeDestroyWebView(WebViewHandle);
             }
         }
 
@@ -454,6 +457,7 @@ namespace BrowserControls
             }
             BlinkBrowserPInvoke.wkeSetCookieJarPath(WebViewHandle, CookieDirectory);
             BlinkBrowserPInvoke.wkeResize(WebViewHandle, Width, Height);
+            BlinkBrowserPInvoke.wkeSetZoomFactor(WebViewHandle, zoomLevel);
             BlinkBrowserPInvoke.wkeSetUserAgentW(WebViewHandle, LookupString(2960));
             // Each delegate handed to native code is kept in a field for the life of the control.
             // If only a local held it, the garbage collector could reclaim it while the web view
@@ -544,10 +548,10 @@ namespace BrowserControls
                     Cursor = Cursors.IBeam;
                     break;
                 case WkeCursorInfo.WkeCursorInfoNorthEastSouthWestResize:
-                    Cursor = Cursors.SizeAll;
+                    Cursor = Cursors.SizeNESW;
                     break;
                 case WkeCursorInfo.WkeCursorInfoNorthWestSouthEastResize:
-                    Cursor = Cursors.SizeAll;
+                    Cursor = Cursors.SizeNWSE;
                     break;
                 case WkeCursorInfo.WkeCursorInfoSouthWestResize:
                     Cursor = Cursors.SizeNESW;
@@ -768,11 +772,11 @@ namespace BrowserControls
             {
                 flags |= 2u;
             }
-            if (Control.ModifierKeys == Keys.Control)
+            if ((Control.ModifierKeys & Keys.Control) == Keys.Control)
             {
                 flags |= 8u;
             }
-            if (Control.ModifierKeys == Keys.Shift)
+            if ((Control.ModifierKeys & Keys.Shift) == Keys.Shift)
             {
                 flags |= 4u;
             }
@@ -912,10 +916,10 @@ namespace BrowserControls
                     continue;
                 }
                 string cookieDomain = fields[0];
-                // Walks the host up toward its last two labels, checking each form. For
-                // "a.b.example.com" the forms tried are a.b.example.com, .b.example.com,
-                // b.example.com, .example.com and example.com. A host of two labels or fewer, such
-                // as "localhost", is checked only once.
+                // Walks the host up toward its last two labels, checking each form with and
+                // without a leading dot. For "a.b.example.com" the forms tried are a.b.example.com,
+                // b.example.com and example.com. A host of two labels or fewer, such as
+                // "localhost", is checked only once.
                 while (true)
                 {
                     if (cookieDomain == domain)
@@ -937,9 +941,7 @@ namespace BrowserControls
                         {
                             break;
                         }
-                        // Keeps the leading dot, so the next pass tests the dotted form before the
-                        // branch above strips it.
-                        domain = domain.Substring(domain.IndexOf('.'));
+                        domain = domain.Substring(domain.IndexOf('.') + 1);
                     }
                 }
             }
@@ -1000,6 +1002,21 @@ namespace BrowserControls
             if (disposing && components != null)
             {
                 components.Dispose();
+            }
+            if (disposing && parentForm != null)
+            {
+                parentForm.Activated -= OnFormActivated;
+                parentForm.Deactivate -= OnFormDeactivate;
+            }
+            if (disposing && WebViewHandle != IntPtr.Zero)
+            {
+                BlinkBrowserPInvoke.wkeDestroyWebView(WebViewHandle);
+                WebViewHandle = IntPtr.Zero;
+            }
+            if (pixelBuffer != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(pixelBuffer);
+                pixelBuffer = IntPtr.Zero;
             }
             base.Dispose(disposing);
         }

@@ -110,6 +110,11 @@ readline.createInterface({ input: process.stdin }).on('line', (line) => {
     }
     case 'pdf':
       return pdf(req, reply);
+    case 'close':
+      if (pages[req.view]) pages[req.view].window.close();
+      delete pages[req.view];
+      delete images[req.view];
+      return reply(true);
   }
 });
 process.stdin.on('end', () => process.exit(0));
