@@ -68,10 +68,9 @@ namespace calriren.Tests
                 string a = Shared.Page(Links);
                 string b = Shared.Beside(a, "b.html", "<title>B</title><p id='b'>b</p><script>setInterval(function () { var r = new XMLHttpRequest(); r.open('GET', '" + server.Url("/tick") + "'); r.send(); }, 100);</script>");
                 TabControl tabs = Shared.Host.Tabs;
+                Flow flow = Shared.Run(new Flow(), new MBCefNavigate { Url = a, NewWindow = true, TimeOutSenconds = 10 });
                 int before = (int)tabs.Invoke(new Func<int>(() => tabs.TabPages.Count));
-                Flow flow = new Flow();
-                Shared.Run(flow, new MBCefNavigate { Url = a, NewWindow = true, TimeOutSenconds = 10 },
-                    new MBCefXPath { XPathStr = "//a[@data-v='x']", XPathType = XPathType.Click, Sleep = 2000 });
+                Shared.Run(flow, new MBCefXPath { XPathStr = "//a[@data-v='x']", XPathType = XPathType.Click, Sleep = 2000 });
                 BrowserCallbacks opened = (BrowserCallbacks)tabs.Invoke(new Func<BrowserCallbacks>(() => tabs.TabPages[tabs.TabPages.Count - 1].Controls.OfType<BrowserCallbacks>().First()));
                 Assert.Equal(before + 1, (int)tabs.Invoke(new Func<int>(() => tabs.TabPages.Count)));
                 Assert.Equal(b, opened.GetStartUrl());
